@@ -2,7 +2,7 @@ using System;
 using Godot;
 using MailPlatformer.platformer.Entities;
 using MailPlatformer.platformer.Ldtk;
-using MailPlatformer.platformer.Util;
+using MailPlatformer.Util;
 
 namespace MailPlatformer.platformer;
 
@@ -77,7 +77,7 @@ public partial class Camera : Camera2D
 		// 60 fps moves it by 0.5.
 		_targetMix = (float)Mathf.MoveToward(_targetMix, _goingToTarget ? 1 : 0, delta / _zoneTargetTime);
 		
-		float easedMix = Easings.InOutQuad(_targetMix);
+		float easedMix = Easing.InOutQuad(_targetMix);
 
 		// The zone target overrides the follow position by the eased mix, so at mix 1 the camera
 		// sits on the zone and ignores the player.

@@ -198,7 +198,7 @@ public partial class NLdtkLevelLayer : TileMapLayer, ILevelActivated
       tileData.RemoveCollisionPolygon(0, 0);
     }
     else {
-      if (tileState is FallingTileHandler.State.Start or FallingTileHandler.State.Stop) {
+      if (tileState is FallingTileHandler.State.PreSpawned or FallingTileHandler.State.Spawned) {
         tileData.Modulate = new Color(tileData.Modulate, 1);
       }
     }

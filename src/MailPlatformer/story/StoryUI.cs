@@ -218,6 +218,7 @@ public partial class StoryUI : Control
         // Sizes are only read after the frame wait above, so the heights summed below reflect the
         // newly added controls.
         _currentTween = CreateTween().SetParallel();
+        _currentTween.Finished += OnTweenFinished;
         if (!_shown)
         {
             AnimateIn();
