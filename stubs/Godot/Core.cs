@@ -71,7 +71,9 @@ public class GodotObject : IDisposable
 
     public static bool IsInstanceValid(GodotObject obj) => obj != null && !obj.IsFreed;
 
-    public void Dispose() { }
+    public void Dispose() => Dispose(true);
+
+    protected virtual void Dispose(bool disposing) { }
 }
 
 public class RefCounted : GodotObject { }
@@ -386,7 +388,7 @@ public class FileAccess : RefCounted
 
     public void Close() => _stream.Dispose();
 
-    public new void Dispose() => Close();
+    protected override void Dispose(bool disposing) => Close();
 }
 
 public static class ResourceLoader

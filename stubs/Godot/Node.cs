@@ -247,7 +247,7 @@ namespace Godot
 
         readonly List<Tween> _tweens = new();
         readonly List<SceneTreeTimer> _timers = new();
-        readonly Queue<Action> _deferred = new();
+        readonly System.Collections.Concurrent.ConcurrentQueue<Action> _deferred = new();
         readonly List<Node> _toFree = new();
         readonly Queue<InputEvent> _inputs = new();
         readonly HashSet<Node> _nodes = new();
@@ -387,9 +387,9 @@ namespace Godot
 
         internal void FlushDeferred()
         {
-            while (_deferred.Count > 0)
+            while (_deferred.TryDequeue(out var action))
             {
-                Guard(_deferred.Dequeue());
+                Guard(action);
             }
             foreach (var node in _toFree.ToArray())
             {
