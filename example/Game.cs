@@ -91,24 +91,28 @@ public class Game
 
     static Node MainScene()
     {
-        var backstop = Named(new Control { Material = new ShaderMaterial() }, "Backstop");
-        var scroll = Named(new ScrollContainer { Size = new Vector2(300, 360) }, "ScrollContainer",
-            Named(new MarginContainer(), "ContentContainer",
-                Named(new VBoxContainer(), "VBoxContainer", Named(new Control(), "BottomSpacer"))));
-        ((Control)scroll.GetNode("ContentContainer")).AddThemeConstantOverride("margin_top", 8);
-        ((Control)scroll.GetNode("ContentContainer")).AddThemeConstantOverride("margin_bottom", 8);
-        var story = Named(new StoryUI { Size = new Vector2(640, 360), Visible = false }, "Story", backstop,
-            Named(new Control { Size = new Vector2(300, 360) }, "StoryContainer", scroll));
         var fade = Named(new Control(), "FullscreenFade");
         fade.SelfModulate = fade.SelfModulate with { A = 0 };
         return Named(new GameManager(), "GameManager",
             Named(new Node2D(), "Platformer", Named(new NLdtkWorld(), "World")),
             Named(new Camera { Zoom = new Vector2(2, 2) }, "Camera", Named(new BackgroundController(), "BackgroundController")),
-            story,
+            ResourceLoader.Load<PackedScene>("res://scenes/story/story_ui.tscn").Instantiate<StoryUI>(),
             Named(new Control { Visible = false }, "InteractPrompt"),
             fade,
             Named(new Control { Visible = false }, "IntroContainer", Named(new Label { Text = "MAIL PLATFORMER" }, "Label")),
             Named(new DevConsole { Visible = false }, "DevConsole", Named(new LineEdit(), "Input"), Named(new Label(), "Text")));
+    }
+
+    static Node StoryScene()
+    {
+        var backstop = Named(new Control { Material = new ShaderMaterial() }, "Backstop");
+        var content = Named(new MarginContainer(), "ContentContainer",
+            Named(new VBoxContainer(), "VBoxContainer", Named(new Control(), "BottomSpacer")));
+        content.AddThemeConstantOverride("margin_top", 8);
+        content.AddThemeConstantOverride("margin_bottom", 8);
+        return Named(new StoryUI { Size = new Vector2(640, 360), Visible = false }, "Story", backstop,
+            Named(new Control { Size = new Vector2(300, 360) }, "StoryContainer",
+                Named(new ScrollContainer { Size = new Vector2(300, 360) }, "ScrollContainer", content)));
     }
 
     static void RegisterResources()
@@ -164,6 +168,7 @@ public class Game
             return Named(new Expire { time = 1 }, "FallingTileSound", sound);
         });
 
+        Scene("res://scenes/story/story_ui.tscn", StoryScene);
         var effect = new FadeOverTimeTextEffect { FadeOutTime = 0.5f };
         Scene("res://scenes/story/StoryText.tscn", () => new StoryText { Effect = effect, Size = new Vector2(280, 48) });
         Scene("res://scenes/story/StoryChoice.tscn", () => new StoryChoice { Size = new Vector2(280, 24) });

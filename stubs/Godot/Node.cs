@@ -100,8 +100,8 @@ namespace Godot
                 }
                 else if (part.StartsWith('%'))
                 {
-                    var scope = node.Owner ?? node;
-                    node = scope.FindOwned(part[1..], scope);
+                    // Among the nodes this node owns (a scene's root), then among its owner's.
+                    node = node.FindOwned(part[1..], node) ?? node.Owner?.FindOwned(part[1..], node.Owner);
                 }
                 else if (part != "." && part != "")
                 {
