@@ -62,14 +62,15 @@ public partial class StoryUI : Control
         // spacer.
         _margin = _content.GetThemeConstant("margin_top") + _content.GetThemeConstant("margin_bottom") + 10;
 
-        StoryLoaded(true);
-
         // delete any children that aren't the spacer
         foreach (Node child in _vboxContainer.GetChildren())
         {
             if (child != _bottomSpacer)
                 child.QueueFree();
         }
+
+        // After the clean-up, so a deferred knot's passage is kept.
+        StoryLoaded(true);
     }
 
     public void LoadStory(string knot)
