@@ -279,7 +279,8 @@ public class Game
         text.AppendLine($"level: {Manager.CurrentLevel?.LevelName} day: {Manager.Day} time scale: {Engine.TimeScale:0.##}");
         text.AppendLine($"camera: pos {Manager.Camera.GlobalPosition} zoom {Manager.Camera.Zoom}");
         var background = Manager.Camera.GetNode("BackgroundController").GetChildren().OfType<CanvasItem>().FirstOrDefault(b => b.Visible);
-        text.AppendLine($"background: {background?.Name}");
+        var layers = background?.GetChildren().OfType<Sprite2D>().Select(s => $"{s.Name} scale {s.Scale}");
+        text.AppendLine($"background: {background?.Name} ({string.Join(", ", layers ?? [])})");
         var story = Manager.StoryUI;
         if (story.Visible)
         {

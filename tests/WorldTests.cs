@@ -220,7 +220,7 @@ public class WorldTests
         var game = TestGame.Start();
         game.Manager.MovePlayerToLevel("Summit");
         game.Frames(20);
-        game.Teleport(1290, 207);
+        game.Teleport(1070, 207);
         game.Frames(60);
         var intro = game.Manager.GetNode<Control>("IntroContainer");
         Assert.True(intro.Visible);
