@@ -16,10 +16,6 @@ public partial class InkStory : Resource
 {
     private Story _runtimeStory;
 
-    public InkStory()
-    {
-    }
-
     public bool CanContinue => RuntimeStory.canContinue;
     public IReadOnlyList<string> CurrentTags => RuntimeStory.currentTags;
     public IReadOnlyList<InkChoice> CurrentChoices => RuntimeStory.currentChoices.Select(c => new InkChoice(c)).ToList();

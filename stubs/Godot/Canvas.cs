@@ -159,7 +159,6 @@ public class Control : CanvasItem
     }
 
     public void GrabFocus() => GetTree().Root.FocusOwner = this;
-    public bool HasFocus() => GetTree()?.Root.FocusOwner == this;
 
     public void AddThemeConstantOverride(StringName name, int constant) => _themeConstants[name] = constant;
     public int GetThemeConstant(StringName name, StringName themeType = null) => _themeConstants.GetValueOrDefault(name);
@@ -197,7 +196,6 @@ public class LineEdit : Control
     public delegate void TextSubmittedEventHandler(string newText);
 
     public string Text { get; set; } = "";
-    public bool IsEditing { get; private set; }
 
     public event TextSubmittedEventHandler TextSubmitted
     {
@@ -205,7 +203,7 @@ public class LineEdit : Control
         remove => Disconnect(SignalName.TextSubmitted, Callable.From<string>(value.Invoke));
     }
 
-    public void Edit() => IsEditing = true;
+    public void Edit() => GrabFocus();
 }
 
 public class Container : Control { }
@@ -259,7 +257,6 @@ public class SpriteFrames : Resource
         _animations[anim] = _animations[anim] with { frames = _animations[anim].frames + 1 };
     public void SetAnimationSpeed(StringName anim, double fps) => _animations[anim] = _animations[anim] with { speed = fps };
     public void SetAnimationLoop(StringName anim, bool loop) => _animations[anim] = _animations[anim] with { loop = loop };
-    public bool HasAnimation(StringName anim) => _animations.ContainsKey(anim);
     public int GetFrameCount(StringName anim) => _animations.TryGetValue(anim, out var a) ? a.frames : 1;
     public double GetAnimationSpeed(StringName anim) => _animations.TryGetValue(anim, out var a) ? a.speed : 5;
     public bool GetAnimationLoop(StringName anim) => !_animations.TryGetValue(anim, out var a) || a.loop;

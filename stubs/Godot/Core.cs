@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 
 namespace Godot;
 
-public enum Error { Ok = 0, Failed = 1, FileNotFound = 7 }
+public enum Error { Ok = 0 }
 public enum PropertyHint { None = 0, Range = 1 }
 
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
@@ -68,8 +68,6 @@ public class GodotObject : IDisposable
     }
 
     public SignalAwaiter ToSignal(GodotObject source, StringName signal) => new(source, signal);
-
-    public static bool IsInstanceValid(GodotObject obj) => obj != null && !obj.IsFreed;
 
     public void Dispose() => Dispose(true);
 
@@ -142,13 +140,9 @@ public readonly struct Variant
 
     public static implicit operator Variant(bool v) => new(v);
     public static implicit operator Variant(int v) => new(v);
-    public static implicit operator Variant(long v) => new(v);
     public static implicit operator Variant(float v) => new(v);
-    public static implicit operator Variant(double v) => new(v);
     public static implicit operator Variant(string v) => new(v);
     public static implicit operator Variant(Vector2 v) => new(v);
-    public static implicit operator Variant(Color v) => new(v);
-    public static implicit operator Variant(StringName v) => new(v);
     public static implicit operator Variant(GodotObject v) => new(v);
 
     public T As<T>() => (T)Convert(Obj, typeof(T));
@@ -238,16 +232,11 @@ public interface IAwaiter<out TResult> : INotifyCompletion
     TResult GetResult();
 }
 
-public interface IAwaitable<out TResult>
-{
-    IAwaiter<TResult> GetAwaiter();
-}
-
 /// <summary>
 /// Completes on the next emission of the signal; the continuation runs right there, on the main
 /// loop, as under Godot.
 /// </summary>
-public class SignalAwaiter : IAwaiter<Variant[]>, IAwaitable<Variant[]>
+public class SignalAwaiter : IAwaiter<Variant[]>
 {
     Action _continuation;
     Variant[] _result;

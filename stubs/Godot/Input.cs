@@ -4,8 +4,8 @@ using System.Collections.Generic;
 
 namespace Godot;
 
-public enum Key { None = 0, Enter = 4194309, Up = 4194320, Down = 4194322, Quoteleft = 96 }
-public enum MouseButton { None = 0, Left = 1, Right = 2 }
+public enum Key { None = 0, Up = 4194320, Down = 4194322, Quoteleft = 96 }
+public enum MouseButton { None = 0, Left = 1 }
 
 public class InputEvent : Resource
 {

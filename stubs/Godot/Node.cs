@@ -256,7 +256,6 @@ namespace Godot
         public Vector2 ViewSize { get; set; } = new(640, 360);
         public double ProcessDelta { get; private set; }
         public double PhysicsDelta { get; private set; }
-        public long FrameCount { get; private set; }
         internal IEnumerable<Node> Nodes => _nodes;
 
         public SceneTree()
@@ -268,19 +267,14 @@ namespace Godot
             Root.AttachAsRoot(this);
         }
 
-        internal event Action<Node> NodeAdded;
-        internal event Action<Node> NodeRemoved;
-
         internal void NodeEntered(Node node)
         {
             _nodes.Add(node);
-            NodeAdded?.Invoke(node);
         }
 
         internal void NodeExited(Node node)
         {
             _nodes.Remove(node);
-            NodeRemoved?.Invoke(node);
         }
 
         public SceneTreeTimer CreateTimer(double timeSec, bool processAlways = true, bool processInPhysics = false, bool ignoreTimeScale = false)
@@ -328,7 +322,6 @@ namespace Godot
         /// </summary>
         public void Step()
         {
-            FrameCount++;
             double realDelta = 1.0 / Engine.PhysicsTicksPerSecond;
             double delta = realDelta * Engine.TimeScale;
 

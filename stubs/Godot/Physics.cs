@@ -182,7 +182,6 @@ public class Area2D : CollisionObject2D
     public new class SignalName : CollisionObject2D.SignalName
     {
         public static readonly StringName AreaEntered = "area_entered";
-        public static readonly StringName AreaExited = "area_exited";
         public static readonly StringName BodyEntered = "body_entered";
         public static readonly StringName BodyExited = "body_exited";
         public static readonly StringName BodyShapeEntered = "body_shape_entered";
@@ -387,7 +386,6 @@ internal static class Physics
             foreach (var other in area.OverlappingAreas.Where(a => !areasNow.Contains(a)).ToArray())
             {
                 area.OverlappingAreas.Remove(other);
-                area.Emit(Area2D.SignalName.AreaExited, other);
             }
         }
     }
