@@ -188,7 +188,7 @@ public class Game
         }
 
         var atlas = new TileSetAtlasSource { ResourceName = level.RootElement.GetProperty("defs").GetProperty("tilesets")[0].GetProperty("identifier").GetString() };
-        for (int x = 0; x < 4; x++)
+        for (int x = 0; x < 5; x++)
         {
             atlas.CreateTile(new Vector2I(x, 0));
         }
@@ -196,6 +196,7 @@ public class Game
         atlas.GetTileData(new Vector2I(2, 0), 0).CollisionLayer = OneWayLayer;
         atlas.GetTileData(new Vector2I(2, 0), 0).OneWay = true;
         atlas.GetTileData(new Vector2I(3, 0), 0).CollisionLayer = HazardLayer;
+        atlas.GetTileData(new Vector2I(4, 0), 0).Slope = true;
         var tileSet = new TileSet();
         tileSet.AddSource(atlas);
         tileSet.TakeOverPath("res://level/tilesets/tileset.tres");

@@ -1,6 +1,7 @@
 using System;
 using Godot;
 using MailPlatformer.example;
+using MailPlatformer.platformer;
 using Xunit;
 
 namespace MailPlatformer.tests;
@@ -174,5 +175,32 @@ public class PlatformingTests
         game.Tap("jump");
         game.Frames(40);
         Assert.Equal(208, game.Player().GlobalPosition.Y, 1);
+    }
+
+    static bool Slides(Game game, float x, float y, string direction)
+    {
+        game.Teleport(x, y);
+        game.Action("down", true);
+        game.Action(direction, true);
+        game.Frames(8);
+        game.Action(direction, false);
+        game.Action("down", false);
+        return game.Player().IsSliding;
+    }
+
+    [Fact]
+    public void Slide_DownhillOnTheSlopeWithDownHeldOnlyWithTheAbility()
+    {
+        var game = TestGame.Start();
+        Assert.False(Slides(game, 212, 143, "left"));
+        Assert.True(game.Player().GlobalPosition.Y < 140);
+
+        Assert.True(Slides(game, 176, 107, "right"));
+        Assert.True(game.Player().Velocity.X > PlayerController.MOVE_SPEED);
+        Assert.Equal("slide", game.Player().GetNode<AnimatedSprite2D>("Sprite").Animation.ToString());
+
+        Assert.False(Slides(game, 100, 207, "right"));
+        game.Player().CanSlide = false;
+        Assert.False(Slides(game, 176, 107, "right"));
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Godot engine's C# API: physics with axis-aligned boxes only.
+// Stand-in for the Godot engine's C# API: physics with axis-aligned boxes and one slope tile kind.
 // Solid are the tile cells of the TileMapLayers in the tree and the static bodies' rectangles,
 // each on its collision layer; areas report bodies and areas that start or stop overlapping them.
 using System;
@@ -80,7 +80,7 @@ public class PhysicsBody2D : CollisionObject2D
         {
             GlobalPosition += travel;
         }
-        return new KinematicCollision2D(-direction, travel, hit.Rid);
+        return new KinematicCollision2D(Physics.Normal(hit, box, direction), travel, hit.Rid);
     }
 }
 
@@ -110,6 +110,7 @@ public class CharacterBody2D : PhysicsBody2D
     bool _onFloor;
     bool _onWall;
     Vector2 _wallNormal;
+    Vector2 _floorNormal;
 
     public Vector2 Velocity { get; set; }
     public float FloorSnapLength { get; set; } = 1;
@@ -117,7 +118,7 @@ public class CharacterBody2D : PhysicsBody2D
 
     public bool IsOnFloor() => _onFloor;
     public bool IsOnWall() => _onWall;
-    public Vector2 GetFloorNormal() => _onFloor ? Vector2.Up : Vector2.Zero;
+    public Vector2 GetFloorNormal() => _onFloor ? _floorNormal : Vector2.Zero;
     public Vector2 GetWallNormal() => _onWall ? _wallNormal : Vector2.Zero;
     public float GetFloorAngle(Vector2? upDirection = null) =>
         _onFloor ? MathF.Acos(Math.Clamp(GetFloorNormal().Dot(upDirection ?? Vector2.Up), -1, 1)) : 0;
@@ -126,7 +127,8 @@ public class CharacterBody2D : PhysicsBody2D
 
     /// <summary>
     /// Moves by Velocity * delta, x then y, stopping a blocked axis; a floor within
-    /// FloorSnapLength keeps a body that stood on the floor on it.
+    /// FloorSnapLength keeps a body that stood on the floor on it. A body going up a slope
+    /// rises with it first, so that the cells beside the slope don't stop it.
     /// </summary>
     public bool MoveAndSlide()
     {
@@ -136,15 +138,23 @@ public class CharacterBody2D : PhysicsBody2D
         _onWall = false;
         var motion = Velocity * (float)(GetTree()?.PhysicsDelta ?? 0);
         var velocity = Velocity;
+        if (wasOnFloor && _floorNormal.X * motion.X < 0)
+        {
+            float rise = Mathf.Abs(motion.X);
+            bool ceiling = Physics.Sweep(GetTree(), Boxes().FirstOrDefault(), false, -rise, CollisionMask, this, 0, out float room, out _);
+            GlobalPosition -= new Vector2(0, ceiling ? room : rise);
+        }
         if (motion.X != 0 && MoveAxis(true, motion.X) is { } wall)
         {
             _onWall = true;
             _wallNormal = wall.GetNormal();
             velocity.X = 0;
         }
+        GlobalPosition -= new Vector2(0, Physics.SlopeDepth(GetTree(), Boxes().FirstOrDefault(), CollisionMask, this));
         if (motion.Y != 0 && MoveAxis(false, motion.Y) is { } floorOrCeiling)
         {
             _onFloor = motion.Y > 0;
+            _floorNormal = floorOrCeiling.GetNormal();
             velocity.Y = 0;
         }
         if (!_onFloor && wasOnFloor && velocity.Y >= 0)
@@ -154,7 +164,8 @@ public class CharacterBody2D : PhysicsBody2D
             {
                 GlobalPosition += new Vector2(0, distance);
                 _onFloor = true;
-                _collisions.Add(new KinematicCollision2D(Vector2.Up, new Vector2(0, distance), hit.Rid));
+                _floorNormal = Physics.Normal(hit, box, Vector2.Down);
+                _collisions.Add(new KinematicCollision2D(_floorNormal, new Vector2(0, distance), hit.Rid));
             }
         }
         Velocity = velocity;
@@ -171,7 +182,7 @@ public class CharacterBody2D : PhysicsBody2D
             return null;
         }
         GlobalPosition += direction * distance;
-        var collision = new KinematicCollision2D(-direction, direction * distance, hit.Rid);
+        var collision = new KinematicCollision2D(Physics.Normal(hit, box, direction), direction * distance, hit.Rid);
         _collisions.Add(collision);
         return collision;
     }
@@ -241,6 +252,7 @@ internal struct Solid
     public Rect2 Box;
     public Rid Rid;
     public bool OneWay;
+    public bool Slope;
     public Node Body;
 }
 
@@ -260,6 +272,29 @@ internal static class Physics
         var max = new Vector2(Math.Min(a.End.X, b.End.X), Math.Min(a.End.Y, b.End.Y));
         return (min + max) / 2;
     }
+
+    /// <summary>
+    /// The height of a slope's surface under the box: the slope falls to the right, so the box's
+    /// left edge rests on it.
+    /// </summary>
+    public static float SlopeTop(Rect2 slope, Rect2 box) =>
+        slope.Position.Y + Math.Clamp(box.Position.X - slope.Position.X, 0, slope.Size.X);
+
+    /// <summary>
+    /// The contact's normal: a box coming down onto a slope's surface meets it at 45 degrees.
+    /// </summary>
+    public static Vector2 Normal(Solid hit, Rect2 box, Vector2 direction) =>
+        hit.Slope && direction.Y > 0 && box.Position.X > hit.Box.Position.X + Eps ? new Vector2(1, -1).Normalized() : -direction;
+
+    /// <summary>
+    /// How far the box reaches below the surface of the slopes it overlaps, which lifts a box
+    /// walking into a slope from its low side onto it.
+    /// </summary>
+    public static float SlopeDepth(SceneTree tree, Rect2 box, uint mask, CollisionObject2D self) =>
+        Solids(tree, box, mask, self)
+            .Where(s => s.Slope && Overlaps(box, s.Box))
+            .Select(s => box.End.Y - SlopeTop(s.Box, box))
+            .DefaultIfEmpty(0).Max(depth => Math.Max(depth, 0));
 
     /// <summary>
     /// The solids on the mask near the region: tile cells and the static bodies' boxes.
@@ -287,7 +322,8 @@ internal static class Physics
 
     /// <summary>
     /// How far the box can move along one axis before it meets a solid (at most the amount plus
-    /// the margin). One-way solids stop only a box coming down onto them from above.
+    /// the margin). One-way solids stop only a box coming down onto them from above; a slope stops
+    /// a box coming down at its surface and none from its low side.
     /// </summary>
     public static bool Sweep(SceneTree tree, Rect2 box, bool horizontal, float amount, uint mask, CollisionObject2D self,
         float margin, out float distance, out Solid hit)
@@ -302,7 +338,7 @@ internal static class Physics
             float gap;
             if (horizontal)
             {
-                if (solid.OneWay || !(s.Position.Y < box.End.Y - Eps && s.End.Y > box.Position.Y + Eps))
+                if (solid.OneWay || (solid.Slope && amount < 0) || !(s.Position.Y < box.End.Y - Eps && s.End.Y > box.Position.Y + Eps))
                 {
                     continue;
                 }
@@ -314,7 +350,7 @@ internal static class Physics
                 {
                     continue;
                 }
-                gap = amount > 0 ? s.Position.Y - box.End.Y : box.Position.Y - s.End.Y;
+                gap = amount > 0 ? (solid.Slope ? SlopeTop(s, box) : s.Position.Y) - box.End.Y : box.Position.Y - s.End.Y;
             }
             if (gap >= -Eps && gap <= reach && gap < distance)
             {

@@ -1,5 +1,5 @@
 // Stand-in for the Godot engine's C# API: tile sets and tile map layers.
-// A used cell is a solid tile-size square on its tile's collision layer, unless its tile data,
+// A used cell is a solid tile-size square (or a slope) on its tile's collision layer, unless its tile data,
 // or the runtime tile data the layer gives it, had its collision polygon removed.
 using System;
 using System.Collections.Generic;
@@ -16,11 +16,13 @@ public class TileData : GodotObject
     public Vector2I TextureOrigin { get; set; }
 
     /// <summary>
-    /// The collision layer of the tile's polygon (0: none) and whether it is one-way: the
-    /// stand-in's form of the tile set's physics layers.
+    /// The collision layer of the tile's polygon (0: none), whether it is one-way and whether it
+    /// is a 45-degree slope falling to the right (solid below the diagonal from the cell's
+    /// top-left to its bottom-right corner): the stand-in's form of the tile set's physics layers.
     /// </summary>
     public uint CollisionLayer { get; set; } = 1;
     public bool OneWay { get; set; }
+    public bool Slope { get; set; }
 
     internal bool Solid => CollisionLayer != 0 && !_collisionRemoved;
 
@@ -165,6 +167,7 @@ public class TileMapLayer : Node2D
                     Box = new Rect2(origin + new Vector2(x * size.X, y * size.Y), size),
                     Rid = new Rid((ulong)(x * 73856093 ^ y * 19349663), data.CollisionLayer),
                     OneWay = data.OneWay,
+                    Slope = data.Slope,
                     Body = this
                 };
             }
