@@ -80,7 +80,7 @@ public class PhysicsBody2D : CollisionObject2D
         {
             GlobalPosition += travel;
         }
-        return new KinematicCollision2D(Physics.Normal(hit, box, direction), travel, hit.Rid);
+        return new KinematicCollision2D(-direction, travel, hit.Rid);
     }
 }
 
