@@ -109,9 +109,8 @@ public partial class DevConsole : Control
 			}
 		}
 		_text.Text = string.Join('\n', _lines);
-		// Reset to 0 so Up goes to index 1, skipping the command just submitted, which is still in
-		// the field's history at 0.
-		_historyIndex = 0;
+		// Reset to -1 so Up goes to index 0, the command just submitted, as the field is cleared.
+		_historyIndex = -1;
 		// Deferred so the field regains edit mode after the submit event finishes.
 		Callable.From(_input.Edit).CallDeferred();
 	}

@@ -351,7 +351,7 @@ public partial class GameManager : Node
     async void DoCheckpointAfterDelay() {
         // Wait 0.1 s before checking for ground. The timer ignores time scale, so the delay stays
         // the same during the slowed intro.
-        await ToSignal(GetTree().CreateTimer(0.1f, true, false, false), SceneTreeTimer.SignalName.Timeout);
+        await ToSignal(GetTree().CreateTimer(0.1f, true, false, true), SceneTreeTimer.SignalName.Timeout);
         await DoCheckpointAfterGrounded();
     }
 

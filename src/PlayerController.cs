@@ -663,7 +663,7 @@ public partial class PlayerController : CharacterBody2D
             // On 45 degrees: 0.5 * 640 * 0.75 = 240, plus 960 gives 1200 px/s² down the slope.
             float gravitySlideSpeed = inverseAngleRatio * GRAVITY * 0.75f * (float)delta;
             vel.X += (gravitySlideSpeed + ACCELERATION * (float)delta) * Mathf.Sign(GetFloorNormal().X);
-            vel.X = Mathf.Min(vel.X, MAX_SLIDE_SPEED);
+            vel.X = Mathf.Clamp(vel.X, -MAX_SLIDE_SPEED, MAX_SLIDE_SPEED);
         }
 
         // check if still pressing off the one-way
@@ -708,7 +708,7 @@ public partial class PlayerController : CharacterBody2D
             {
                 vel.X -= _dashDirection * _dashDecel;
             }
-            vel.X = _dashDirection * Mathf.Max(Mathf.Abs(vel.X), 0);
+            vel.X = _dashDirection * Mathf.Max(vel.X * _dashDirection, 0);
             _dashTimer += (float)delta;
             // A dash holds vertical speed at 0 because the gravity branch is skipped. Only a jump
             // during the dash lets gravity act.

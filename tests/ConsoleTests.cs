@@ -57,7 +57,7 @@ public class ConsoleTests
 
         var input = DevConsole.Instance.GetNode<LineEdit>("%Input");
         game.Key(Key.Up);
-        Assert.Equal("day 1", input.Text);
+        Assert.Equal("level MainSpawn", input.Text);
         game.Key(Key.Up);
         game.Key(Key.Up);
         Assert.Equal("ability dash", input.Text);

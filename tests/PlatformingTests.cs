@@ -75,6 +75,20 @@ public class PlatformingTests
         game.Frames(30);
         Assert.InRange(game.Player().GlobalPosition.X - start, 65, 110);
 
+        // Holding back slows the dash down to a stop, never below it.
+        game.Hold("right", 1);
+        game.Tap("dash");
+        game.Action("left", true);
+        float last = 1;
+        for (int i = 0; i < 30 && game.Player().IsDashing; i++)
+        {
+            last = game.Player().Velocity.X;
+            game.Frames(1);
+        }
+        Assert.Equal(0, last);
+        game.Action("left", false);
+        game.Frames(30);
+
         game.Tap("jump");
         game.Frames(10);
         game.Tap("dash");

@@ -21,6 +21,7 @@ public partial class NLdtkWorld : Node2D
     if (levels.Count > 0) {
       foreach (NLdtkLevel lvl in levels) {
         RemoveChild(lvl);
+        lvl.QueueFree();
       }
       levels.Clear();
     }

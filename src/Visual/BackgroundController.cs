@@ -32,7 +32,7 @@ public partial class BackgroundController : Node2D
         // cached and only toggled visible afterwards.
         if (!_backgrounds.TryGetValue(level.background, out var background))
         {
-            var backgroundScene = ResourceLoader.Load<PackedScene>("res://scenes/background/" + level.background + ".tscn").Instantiate<Node2D>();
+            var backgroundScene = ResourceLoader.Load<PackedScene>("res://scenes/background/" + level.background + ".tscn")?.Instantiate<Node2D>();
             if (backgroundScene == null)
             {
                 throw new System.InvalidOperationException("Level background " + level.background + " cannot be found!");
