@@ -225,8 +225,8 @@ public partial class PlayerController : CharacterBody2D
         // (max-min)*dx/2 equals (a+b)/2*dx.
         for (double x = dashCurve.MinDomain; x <= dashCurve.MaxDomain - dx; x += dx)
         {
-            double a = (double)dashCurve.Sample((float)x);
-            double b = (double)dashCurve.Sample((float)(x + dx));
+            double a = dashCurve.Sample((float)x);
+            double b = dashCurve.Sample((float)(x + dx));
             double min = Mathf.Min(a, b);
             double max = Mathf.Max(a, b);
             area += min * dx + (max - min) * dx / 2;
@@ -374,16 +374,16 @@ public partial class PlayerController : CharacterBody2D
             {
                 _wallGrabJump = true;
             }
-            bool normal;
+            bool stillOnWall;
             if (IsOnWall())
-                normal = GetWallNormal().Dot(WallNormal) > 0.9f;
+                stillOnWall = GetWallNormal().Dot(WallNormal) > 0.9f;
             else
             {
                 // instead of using IsOnWall, we do ray checks. (since the walls are thing 1 pixel edges)
                 _cachedCollision = MoveAndCollide(-WallNormal, testOnly: true, safeMargin: SafeMargin, recoveryAsCollision: true);
-                normal = (_cachedCollision != null && Mathf.Abs(_cachedCollision.GetNormal().X) > 0.75f);
+                stillOnWall = (_cachedCollision != null && Mathf.Abs(_cachedCollision.GetNormal().X) > 0.75f);
             }
-            if (!normal) // if the wall has dissappeared under us
+            if (!stillOnWall) // if the wall has dissappeared under us
             {
                 IsGrabbingWall = false;
             }
@@ -430,11 +430,11 @@ public partial class PlayerController : CharacterBody2D
         else
         {
             _cachedCollision = MoveAndCollide(-CeilingNormal, testOnly: true, safeMargin: SafeMargin, recoveryAsCollision: true);
-            bool notOnCeil = _cachedCollision != null && Mathf.Abs(_cachedCollision.GetNormal().Y) > 0.6f;
+            bool onCeiling = _cachedCollision != null && Mathf.Abs(_cachedCollision.GetNormal().Y) > 0.6f;
 
             _ceilGrabTimer += (float)delta;
             // Released after 1 s, on losing contact, on letting go of up, or on pressing down.
-            if (!notOnCeil || !_upPressed || _downPressed || _ceilGrabTimer > CEILING_GRAB_TIME)
+            if (!onCeiling || !_upPressed || _downPressed || _ceilGrabTimer > CEILING_GRAB_TIME)
             {
                 IsGrabbingCeiling = false;
             }
@@ -490,7 +490,7 @@ public partial class PlayerController : CharacterBody2D
                 }
 
                 // coyote jump counts as a ground jump
-                bool notForRealButCoyote = !IsGrounded && _coyoteTimer <= 0 && !_wallGrabJump;
+                bool isAirJump = !IsGrounded && _coyoteTimer <= 0 && !_wallGrabJump;
                 // IsJumping affects horizontal movement
                 LastJumpDirection = Mathf.Sign(Velocity.X);
                 IsJumping = true;
@@ -506,7 +506,7 @@ public partial class PlayerController : CharacterBody2D
                 // If already rising faster than a jump, for example after a crusher hit, the small
                 // boost is added so the jump never lowers upward speed. Air jumps always reset it
                 // to -JUMP_VELOCITY.
-                if (vel.Y > -JUMP_VELOCITY || notForRealButCoyote)
+                if (vel.Y > -JUMP_VELOCITY || isAirJump)
                 {
                     // negative is up; the jump
                     vel.Y = -JUMP_VELOCITY;
@@ -527,7 +527,7 @@ public partial class PlayerController : CharacterBody2D
                     IsGrabbingWall = false;
                 }
 
-                if (notForRealButCoyote)
+                if (isAirJump)
                 {
                     _usedAirAction = true;
                 }
@@ -574,7 +574,7 @@ public partial class PlayerController : CharacterBody2D
             {
                 // 48 / 0.33, about 145 px/s for 0.33 s, climbs about 48 px, matching
                 // WALLCLIMB_DISTANCE.
-                vel = GetUpWall() * WALLGRAB_MAX_SLOWFALL / WALLCLIMB_TIME;
+                vel = GetUpWall() * WALLCLIMB_DISTANCE / WALLCLIMB_TIME;
                 _wallClimbTimer -= (float)delta;
             }
         }
@@ -593,7 +593,7 @@ public partial class PlayerController : CharacterBody2D
 
         // Dashing ends once the dash time is up or the horizontal speed
         // drops to the terminate speed (48)
-        if (IsDashing && (_dashTimer >= DASH_TIME || Mathf.Abs(vel.X) <= SNAP_TO_ZERO_XSPEED))
+        if (IsDashing && (_dashTimer >= DASH_TIME || Mathf.Abs(vel.X) <= DASH_TERMINATE_SPEED))
         {
             IsDashing = false;
         }
@@ -630,9 +630,9 @@ public partial class PlayerController : CharacterBody2D
                 vel.Y = 0;
                 _dashJump = false;
             
-                // coyote dash counts as an aerial move
-                bool notForRealButCoyote = !IsGrounded && _coyoteTimer <= 0 && !_wallGrabJump;
-                if (notForRealButCoyote)
+                // coyote dash counts as a ground dash
+                bool isAirDash = !IsGrounded && _coyoteTimer <= 0 && !_wallGrabJump;
+                if (isAirDash)
                 {
                     _usedAirAction = true;
                 }
