@@ -23,7 +23,7 @@ public partial class NLdtkLevel : Node2D
 	public List<NLdtkLevel> Neighbors { get; private set; } = new();
 	public List<Entity> Entities = new();
 	
-	public List<ILevelActivated> _levelActivateds { get; private set; } = new();
+	public List<ILevelActivated> LevelActivatedNodes { get; private set; } = new();
 	
 	public override void _Ready()
 	{
@@ -40,7 +40,7 @@ public partial class NLdtkLevel : Node2D
 	{
 		_level = level;
 		
-		Position = new Vector2((float)level.WorldX, (float)level.WorldY);
+		Position = new Vector2(level.WorldX, level.WorldY);
 		Size = new Vector2I((int)level.PxWid, (int)level.PxHei);
 		Id = level.Iid;
 		LevelName = level.Identifier;
@@ -92,8 +92,8 @@ public partial class NLdtkLevel : Node2D
 		// Collected after entities and layers are added as children, so spawned nodes are
 		// included.
 		Interactables = this.GetChildrenRecursive<Interactable>();
-		_levelActivateds = this.GetChildrenRecursive<ILevelActivated>();
-		foreach (var node in _levelActivateds)
+		LevelActivatedNodes = this.GetChildrenRecursive<ILevelActivated>();
+		foreach (var node in LevelActivatedNodes)
 		{
 			node.LevelLoaded(this);
 		}
@@ -108,9 +108,9 @@ public partial class NLdtkLevel : Node2D
 		foreach (var neighbor in _level.Neighbours)
 		{
 			string neighborId = neighbor.LevelIid;
-			var ent = world.levels.First(l => l.Id == neighborId);
+			var neighborLevel = world.levels.First(l => l.Id == neighborId);
 			
-			Neighbors.Add(ent);
+			Neighbors.Add(neighborLevel);
 		}
 	}
 
@@ -174,17 +174,17 @@ public partial class NLdtkLevel : Node2D
 		else if (ldtkEntity.Identifier == "Checkpoint")
 		{
 			var scene = ResourceLoader.Load<PackedScene>("res://scenes/entities/checkpoint.tscn");
-			Checkpoint marker = scene.Instantiate<Checkpoint>();
-			marker.size = new Vector2(ldtkEntity.Width, ldtkEntity.Height);
+			Checkpoint checkpoint = scene.Instantiate<Checkpoint>();
+			checkpoint.size = new Vector2(ldtkEntity.Width, ldtkEntity.Height);
 			
-			entity = marker;
+			entity = checkpoint;
 		}
 		else if (ldtkEntity.Identifier == "Door")
 		{
 			var scene = ResourceLoader.Load<PackedScene>("res://scenes/entities/door.tscn");
-			Door marker = scene.Instantiate<Door>();
+			Door door = scene.Instantiate<Door>();
 			
-			entity = marker;
+			entity = door;
 		}
 		else if (ldtkEntity.Identifier.StartsWith("Crusher"))
 		{
@@ -218,11 +218,11 @@ public partial class NLdtkLevel : Node2D
 		else if (ldtkEntity.Identifier == "CameraZone")
 		{
 			var scene = ResourceLoader.Load<PackedScene>("res://scenes/entities/camera_zone.tscn");
-			CameraZone marker = scene.Instantiate<CameraZone>();
-			marker.targetRef = (ReferenceToAnEntityInstance)fields["zone_target"];
-			marker.size = new Vector2(ldtkEntity.Width, ldtkEntity.Height);
+			CameraZone cameraZone = scene.Instantiate<CameraZone>();
+			cameraZone.targetRef = (ReferenceToAnEntityInstance)fields["zone_target"];
+			cameraZone.size = new Vector2(ldtkEntity.Width, ldtkEntity.Height);
 			
-			entity = marker;
+			entity = cameraZone;
 		}
 		else if (ldtkEntity.Identifier == "CameraZoneTarget")
 		{
@@ -235,19 +235,19 @@ public partial class NLdtkLevel : Node2D
 		else if (ldtkEntity.Identifier == "IntroZone")
 		{
 			var scene = ResourceLoader.Load<PackedScene>("res://scenes/entities/intro_zone.tscn");
-			var target = scene.Instantiate<IntroZone>();
-			target.size = new Vector2(ldtkEntity.Width, ldtkEntity.Height);
+			var introZone = scene.Instantiate<IntroZone>();
+			introZone.size = new Vector2(ldtkEntity.Width, ldtkEntity.Height);
 			
-			entity = target;
+			entity = introZone;
 		}
 		else if (ldtkEntity.Identifier == "Note")
 		{
 			var scene = ResourceLoader.Load<PackedScene>("res://scenes/entities/note.tscn");
-			Node2D target = scene.Instantiate<Node2D>();
-			var label = target.GetNode<Label>("Label");
+			Node2D note = scene.Instantiate<Node2D>();
+			var label = note.GetNode<Label>("Label");
 			label.Text = (string)fields["text"];
 			
-			entity = target;
+			entity = note;
 		}
 		else
 		{
@@ -320,7 +320,7 @@ public partial class NLdtkLevel : Node2D
 		Player = player;
 		ProcessMode = ProcessModeEnum.Inherit;
 
-		foreach (var node in _levelActivateds)
+		foreach (var node in LevelActivatedNodes)
 		{
 			// One failing component is logged so the rest still receive the enter notification.
 			try
@@ -442,7 +442,7 @@ public partial class NLdtkLevel : Node2D
 		Player = null;
 		ProcessMode = ProcessModeEnum.Disabled;
 
-		foreach (var node in _levelActivateds)
+		foreach (var node in LevelActivatedNodes)
 		{
 			node.PlayerExitedLevel();
 		}

@@ -1,5 +1,5 @@
 using System;
-using System.IO; // Importa el espacio de nombres para trabajar con archivos
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -44,7 +44,7 @@ public partial class NLdtkLevelLayer : TileMapLayer, ILevelActivated
     
     Name = ldtkLayer.Identifier;
     Modulate = new Color(1, 1, 1, (float)ldtkLayer.Opacity);
-    Position = new Vector2((float)ldtkLayerDef.PxOffsetX, (float)ldtkLayerDef.PxOffsetY);
+    Position = new Vector2(ldtkLayerDef.PxOffsetX, ldtkLayerDef.PxOffsetY);
 
     // Hand-painted "Tiles" layers store cells in GridTiles; auto-layers store them in
     // AutoLayerTiles.
@@ -52,7 +52,7 @@ public partial class NLdtkLevelLayer : TileMapLayer, ILevelActivated
       ldtkLayer.Type == "Tiles" ? ldtkLayer.GridTiles : ldtkLayer.AutoLayerTiles;
     
     // Size in pixels of each cell in this Layer in the in-game resolution
-    Vector2 gridSize = new Vector2((float)ldtkLayer.GridSize, (float)ldtkLayer.GridSize);
+    Vector2 gridSize = new Vector2(ldtkLayer.GridSize, ldtkLayer.GridSize);
 
     TileSet = GD.Load<TileSet>("res://level/tilesets/tileset.tres");
 
@@ -80,8 +80,8 @@ public partial class NLdtkLevelLayer : TileMapLayer, ILevelActivated
     bool fallingTiles = false;
     foreach (TileInstance tileInst in tileInsts)
     {
-      Vector2 pxCoords = new Vector2((float)tileInst.Px[0], (float)tileInst.Px[1]);
-      Vector2 srcCoords = new Vector2((float)tileInst.Src[0], (float)tileInst.Src[1]);
+      Vector2 pxCoords = new Vector2(tileInst.Px[0], tileInst.Px[1]);
+      Vector2 srcCoords = new Vector2(tileInst.Src[0], tileInst.Src[1]);
       
       /// To know the position of a grid cell, take its X&Y pixel coords (integers) and divide them by the
       /// [gridSize] value. It will give you cell coords in the LDtk grid that represents your Level on your screen.
@@ -146,13 +146,13 @@ public partial class NLdtkLevelLayer : TileMapLayer, ILevelActivated
       _fallingHandler.SetTileFalling(tileCoords);
 
       // Also probes both edges of the collider, so a tile touched by only one foot still falls.
-      Vector2 feetPosLeft = _level.Player.GlobalPosition + Vector2.Right * shape.Size.X / 2 + Vector2.Down * 0.1f;
-      Vector2I tileCoordsLeft = LocalToMap(ToLocal(feetPosLeft));
-      _fallingHandler.SetTileFalling(tileCoordsLeft);
-
-      Vector2 feetPosRight = _level.Player.GlobalPosition + Vector2.Left * shape.Size.X / 2 + Vector2.Down * 0.1f;
+      Vector2 feetPosRight = _level.Player.GlobalPosition + Vector2.Right * shape.Size.X / 2 + Vector2.Down * 0.1f;
       Vector2I tileCoordsRight = LocalToMap(ToLocal(feetPosRight));
       _fallingHandler.SetTileFalling(tileCoordsRight);
+
+      Vector2 feetPosLeft = _level.Player.GlobalPosition + Vector2.Left * shape.Size.X / 2 + Vector2.Down * 0.1f;
+      Vector2I tileCoordsLeft = LocalToMap(ToLocal(feetPosLeft));
+      _fallingHandler.SetTileFalling(tileCoordsLeft);
       
       _fallingHandler.UpdateFallingTiles(delta);
       

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO; // Importa el espacio de nombres para trabajar con archivos
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
