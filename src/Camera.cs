@@ -112,7 +112,7 @@ public partial class Camera : Camera2D
 		float maxChangeSq=maxChange * maxChange;
 		float sqrDist=changeX * changeX + changeY * changeY;
 		if (sqrDist > maxChangeSq) {
-			float dist = (float) Math.Sqrt((double)sqrDist);
+			float dist = (float) Math.Sqrt(sqrDist);
 			changeX = changeX / dist * maxChange;
 			changeY = changeY / dist * maxChange;
 		}

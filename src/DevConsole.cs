@@ -117,11 +117,11 @@ public partial class DevConsole : Control
 
 	public override void _Input(InputEvent ev)
 	{
-		if (ev is InputEventKey ievn)
+		if (ev is InputEventKey keyEvent)
 		{
 			// The backtick key toggles the console, and the event is consumed so it is not typed
 			// into the field.
-			if (ievn?.Keycode == Key.Quoteleft && ievn.Pressed)
+			if (keyEvent.Keycode == Key.Quoteleft && keyEvent.Pressed)
 			{
 				ToggleOpen();
 				AcceptEvent();
@@ -129,7 +129,7 @@ public partial class DevConsole : Control
 
 			if (Visible)
 			{
-				if (ievn?.Keycode == Key.Up && ievn.Pressed)
+				if (keyEvent.Keycode == Key.Up && keyEvent.Pressed)
 				{
 					if (_historyIndex < _lastInput.Count - 1)
 					{
@@ -141,7 +141,7 @@ public partial class DevConsole : Control
 				}
 				else
 				{
-					if (ievn?.Keycode == Key.Down && ievn.Pressed)
+					if (keyEvent.Keycode == Key.Down && keyEvent.Pressed)
 					{
 						if (_historyIndex > 0)
 						{

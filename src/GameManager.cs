@@ -54,7 +54,7 @@ public partial class GameManager : Node
 
         // Watch for level file changes
         if (OS.HasFeature("editor")) {
-            var levelPath = ProjectSettings.GlobalizePath("res://level/level.ldtk");
+            var levelPath = ProjectSettings.GlobalizePath(NLdtkWorld.worldPath);
             _levelWatcher = new();
             _levelWatcher.Path = Path.GetDirectoryName(levelPath) ?? throw new InvalidOperationException();
             _levelWatcher.Filter = Path.GetFileName(levelPath);

@@ -122,7 +122,7 @@ public partial class PlayerAnimator : AnimatedSprite2D
 					// interrupt the skid animation, turn back around with a skid_to_idle animation and then back to running
 					animation = "skid_to_idle";
 				}
-				else if (_controller.Velocity.Length() > 152 && Animation == "slide")
+				else if (_controller.Velocity.Length() > PlayerController.MOVE_SPEED && Animation == "slide")
 					animation = "slide";
 				else
 					animation = "run";
